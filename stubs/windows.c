@@ -115,8 +115,7 @@ uint16_t RegisterClassEx(const WindowClass *wc)
 intptr_t CreateWindowEx(uint32_t ex, const uint16_t *cls, const uint16_t *title, uint32_t style,
     int x, int y, int width, int height, intptr_t parent, intptr_t menu, intptr_t instance, intptr_t param)
 {
-    if (proc) window = ++handles;
-    return proc ? window : 0;
+    return window = proc ? ++handles : 0;
 }
 
 intptr_t DefWindowProc(intptr_t hwnd, uint32_t msg, intptr_t w, intptr_t l) { return 0; }
