@@ -98,13 +98,11 @@ static class Program
             TranslateMessage(ref message);
             DispatchMessage(ref message);
         }
-        {
-            var data = Data();
-            // NIM_DELETE (2) needs the same hwnd and id as the add so the shell removes this icon
-            // instead of leaving a stale one.
-            Shell_NotifyIcon(2, ref data);
-            DestroyIcon(icon);
-        }
+        var data = Data();
+        // NIM_DELETE (2) needs the same hwnd and id as the add so the shell removes this icon
+        // instead of leaving a stale one.
+        Shell_NotifyIcon(2, ref data);
+        DestroyIcon(icon);
     }
 
     static Notify Data() => new()
