@@ -17,7 +17,7 @@ static class Program
     static extern int RegisterApplicationRestart(string args, uint flags);
 
     [DllImport("kernel32", CharSet = CharSet.Unicode)]
-    static extern nint GetModuleHandle(string name);
+    static extern nint GetModuleHandle(string? name);
     [DllImport("user32", CharSet = CharSet.Unicode)]
     static extern ushort RegisterClassEx(ref WindowClass wc);
     [DllImport("user32", CharSet = CharSet.Unicode)]
@@ -75,7 +75,7 @@ static class Program
         // update restart.
         RegisterApplicationRestart("", 0);
 
-        var instance = GetModuleHandle(null!);
+        var instance = GetModuleHandle(null);
         var wc = new WindowClass
         {
             size = (uint)Marshal.SizeOf<WindowClass>(),
